@@ -166,9 +166,9 @@ private PD.BaseObject PrepareForLink( PD.IdentifiedObject aTargetObject, PD.Base
                  pkg2 = GetParentPackage(aLocalObject);
 
   // Packages are compared by UOL; a link to an object in another package goes through a shortcut
-  // created in the target's package, while one in the same package uses the object directly.
+  // created in the local object's package, while one in the same package uses the object directly.
   if( pkg1.UOL != pkg2.UOL )
-    return (PD.BaseObject)aTargetObject.CreateShortcut( pkg1, "" );
+    return (PD.BaseObject)aTargetObject.CreateShortcut( pkg2, "" );
   else return (PD.BaseObject)aTargetObject;
 }
 

@@ -78,10 +78,21 @@ public class ReverseAppTests
   public void ParentsBecomeGeneralizationsOrRealizations()
   {
     string o = Reversed.Value;
-    Assert.Contains( "Generalization ParentObject=Class:Shape ChildObject=Class:Square", o );
     Assert.Contains( "Realization Interface=Interface:IShape Class=Class:Shape", o );
     Assert.Contains( "Generalization ParentObject=Interface:IShape ChildObject=Interface:INamed", o );
     Assert.Contains( "*** classificateur \"Box`1\" non attaché à son parent (inner) \"\"", o );
+  }
+
+  [Fact]
+  public void ALinkAcrossPackagesEndsOnAShortcutInTheLinkingPackage()
+  {
+    string o = Reversed.Value, extra = Block( o, "Package Code=Extra" );
+    Assert.Contains( "\n      Shortcut Name=Shape Target=Class:Shape", extra );
+    Assert.Contains( "Generalization ParentObject=Shortcut:Shape ChildObject=Class:Circle", extra );
+    Assert.Contains( "Realization Interface=Shortcut:INamed Class=Class:Circle", extra );
+    Assert.Equal( 1, Count( o, "Shortcut Name=Shape " ) );
+    Assert.DoesNotContain( "Shortcut", Block( o, "Package Code=System" ) );
+    Assert.Contains( "Generalization ParentObject=Class:Shape ChildObject=Class:Square", o );
   }
 
   [Fact]
