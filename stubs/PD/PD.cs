@@ -107,7 +107,7 @@ namespace PD
     public object GetPackage()
     {
       BaseObject p = _parent;
-      while( p != null && !( p is BasePackage ) ) p = p._parent;
+      while( !( p is BasePackage ) ) p = p._parent;
       return p;
     }
 
