@@ -456,7 +456,9 @@ _mdl.Comment += aName + " (" + ass.GetName() + ")\r\n";
   Type[] types;
 
   // -all reads every type, including non-public ones; otherwise only exported types are read.
-  if( _bAllTypes ) types = ass.GetTypes(); else types = ass.GetExportedTypes();
+  // A type that can't be loaded is left out and the others are read.
+  try { if( _bAllTypes ) types = ass.GetTypes(); else types = ass.GetExportedTypes(); }
+  catch( ReflectionTypeLoadException e ) { types = Array.FindAll( e.Types, x => x != null ); }
 
   foreach( Type t in types )
   {

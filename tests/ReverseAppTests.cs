@@ -141,7 +141,10 @@ public class ReverseAppTests
   [Fact]
   public void AllReadsNonPublicTypes()
   {
-    string hidden = Block( Run( Root, "-all", SampleDll ), "Class Code=Hidden" );
+    // Sample.Lost derives from a class whose assembly is missing: it is left out, and the other types are read.
+    string o = Run( Root, "-all", SampleDll, "missing.dll" ), hidden = Block( o, "Class Code=Hidden" );
+    Assert.DoesNotContain( "Lost", o );
+    Assert.Contains( "... chargement impossible de l'assembly \"missing.dll\"", o );
     Assert.StartsWith( "Class Code=Hidden Name=Hidden Visibility=*\n", hidden.TrimStart() );
     Assert.Contains( "Name=Run", hidden );
   }

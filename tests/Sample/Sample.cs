@@ -36,6 +36,7 @@ namespace Sample
   public struct Point { public int X; }
   public enum Color { Red }
   internal class Hidden { public void Run() { } }
+  internal class Lost : Missing.Base { }
   public delegate void Notify( string aMessage );
 }
 

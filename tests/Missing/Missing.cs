@@ -1,0 +1,1 @@
+namespace Missing { public class Base { } }
