@@ -288,7 +288,7 @@ private void AddProperty( PD.OOM.Classifier aClassifier, PropertyInfo aProperty,
   // added before properties; otherwise nothing is linked.
   if( aProperty.CanRead ) 
   {
-    MethodInfo m = aProperty.GetGetMethod();
+    MethodInfo m = aProperty.GetGetMethod( true );
     string s = m.Name;
     foreach( PD.OOM.Operation o in aClassifier.Operations )
       if( o.Code == s )
@@ -301,7 +301,7 @@ private void AddProperty( PD.OOM.Classifier aClassifier, PropertyInfo aProperty,
 
   if( aProperty.CanWrite ) 
   {
-    MethodInfo m = aProperty.GetSetMethod();
+    MethodInfo m = aProperty.GetSetMethod( true );
     string s = m.Name;
     foreach( PD.OOM.Operation o in aClassifier.Operations )
       if( o.Code == s && o.Parameters.Count == 1 )
