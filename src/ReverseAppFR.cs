@@ -106,8 +106,7 @@ private void Close()
 /// </summary>
 private PD.BasePackage GetPackage( string aFullName, out string aName )
 {
-  string fn = aFullName;
-  ArrayList arr = new ArrayList(fn.Split('.'));
+  ArrayList arr = new ArrayList(aFullName.Split('.'));
   aName = (string)arr[arr.Count-1];
 
   if( arr.Count == 1 ) return _mdl;
@@ -397,13 +396,12 @@ private PD.OOM.Operation AddMethod( PD.OOM.Classifier aClass, MethodBase aMethod
     }
   }
 
-  string n;
   // A constructor takes the name of its declaring type rather than ".ctor" and is bound to the
   // class itself.
-  if( aMethod.IsConstructor ) { o.Stereotype = ST_CONSTRUCTOR; o.ReturnType = ""; o.Code = o.Name = n = aMethod.DeclaringType.Name;
+  if( aMethod.IsConstructor ) { o.Stereotype = ST_CONSTRUCTOR; o.ReturnType = ""; o.Code = o.Name = aMethod.DeclaringType.Name;
                                 o.InfluentObject = aClass; o.Automatic = true; }
-  else if( aForcedName == null ) o.Code = o.Name = n = aMethod.Name;
-  else                         o.Code = o.Name = n = aForcedName;
+  else if( aForcedName == null ) o.Code = o.Name = aMethod.Name;
+  else                         o.Code = o.Name = aForcedName;
 
   return o;
 }
