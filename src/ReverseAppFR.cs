@@ -168,7 +168,7 @@ private PD.BaseObject PrepareForLink( PD.IdentifiedObject aTargetObject, PD.Base
   // created in the local object's package, while one in the same package uses the object directly.
   if( pkg1.UOL != pkg2.UOL )
     return (PD.BaseObject)aTargetObject.CreateShortcut( pkg2, "" );
-  else return (PD.BaseObject)aTargetObject;
+  else return aTargetObject;
 }
 
 private void AddParent( string aParentName, PD.BasePackage aPkg, 
